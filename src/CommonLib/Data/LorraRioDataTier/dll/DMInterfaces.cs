@@ -1,0 +1,16 @@
+using System.Data;
+using Topos.Data;
+using Sherpa.BSTierInterface;
+using Sherpa.DataTierInterface;
+
+namespace LorraRio.Data
+{
+	public interface IGetDataMonitor
+	{
+		int GetLastRow(DataTable tbl, ISetupParams brParam);
+		int GetRowCount(DataTable tbl, ISetupParams brParam, int fromID);
+		int GetDataRowRange(DataTable tbl, ISetupParams brParam, int fromID, int toID);
+		void ClearSQLStatments();
+		bool RestrictConnectionErrorMsg{get; set;}
+	}
+}
