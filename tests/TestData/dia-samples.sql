@@ -1,0 +1,33 @@
+-- Test samples: S1 two singles, their average and its Std and RSD rows, S2 two singles and their average
+-- (intensities), S3 one single, S0 an old average.
+INSERT INTO ANALYSISHEADER VALUES (1, 'S1', datetime('now', 'localtime', '-2 hours'), 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 0, 0);
+INSERT INTO ANALYSISHEADER VALUES (2, 'S1', datetime('now', 'localtime', '-2 hours'), 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 0, 0);
+INSERT INTO ANALYSISHEADER VALUES (3, 'S1', datetime('now', 'localtime', '-2 hours'), 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 1, 0);
+INSERT INTO ANALYSISHEADER VALUES (4, 'S1', datetime('now', 'localtime', '-2 hours'), 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 2, 0);
+INSERT INTO ANALYSISHEADER VALUES (5, 'S1', datetime('now', 'localtime', '-2 hours'), 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 3, 0);
+INSERT INTO ANALYSISHEADER VALUES (6, 'S2', datetime('now', 'localtime', '-1 hours'), 'Al-20', 'SP1', 'Q2', '1', '', '', NULL, NULL, 0, 4);
+INSERT INTO ANALYSISHEADER VALUES (7, 'S2', datetime('now', 'localtime', '-1 hours'), 'Al-20', 'SP1', 'Q2', '1', '', '', NULL, NULL, 0, 4);
+INSERT INTO ANALYSISHEADER VALUES (8, 'S2', datetime('now', 'localtime', '-1 hours'), 'Al-20', 'SP1', 'Q2', '1', '', '', NULL, NULL, 1, 4);
+INSERT INTO ANALYSISHEADER VALUES (9, 'S3', datetime('now', 'localtime', '-1 hours'), 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 0, 0);
+INSERT INTO ANALYSISHEADER VALUES (10, 'S0', '2020-01-15 10:00:00', 'Fe-10', 'SP1', 'Q1', '2', '', '', NULL, NULL, 1, 0);
+INSERT INTO ANALYSISVALUES VALUES (1, 'Fe', 98.1, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (1, 'C', 0.41, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (2, 'Fe', 98.3, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (2, 'C', 0.43, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (3, 'Fe', 98.2, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (3, 'C', 0.42, '%', 'SP1', '<', '>');
+INSERT INTO ANALYSISVALUES VALUES (4, 'Fe', 0.1414, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (4, 'C', 0.0141, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (5, 'Fe', 0.144, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (5, 'C', 3.37, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (6, 'Al', 1200, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (7, 'Al', 1300, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (8, 'Al', 1250, '%', 'SP1', '', '*');
+INSERT INTO ANALYSISVALUES VALUES (9, 'Fe', 97.5, '%', 'SP1', '', '');
+INSERT INTO ANALYSISVALUES VALUES (10, 'Fe', 99.0, '%', 'SP1', '', '');
+INSERT INTO ANALYSISIDENT VALUES (3, 'Heat No', 'H100');
+INSERT INTO ANALYSISIDENT VALUES (3, 'Grade', 'A');
+INSERT INTO ANALYSISIDENT VALUES (8, 'Grade', 'B');
+INSERT INTO DISPLAYHEADER VALUES (1, 'Fe-10');
+INSERT INTO DISPLAYDETAIL VALUES (1, 1, 'C', 'E');
+INSERT INTO DISPLAYDETAIL VALUES (1, 2, 'Fe', 'E');
