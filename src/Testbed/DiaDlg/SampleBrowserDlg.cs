@@ -264,9 +264,9 @@ namespace LorraRio.Data
 
         private void buttonOK_Click(object sender, EventArgs e)
         {
-            this.DialogResult = DialogResult.OK;
             WriteParam();
             mParamWritten = true;
+            this.DialogResult = DialogResult.OK;
             InitDerivedBrowserParam();
             this.Close();
         }

@@ -677,6 +677,9 @@ namespace LorraRio.Data
                                     if (trpts.Rows.Count > 0)
                                         this.AddRelation(ds, "ElementLines", "ElemID",
                                             "Repeats", "ElemID", "Repeats", false);
+                                    if (trpts.Rows.Count > 0 && !sbParam.GetStats)
+                                        this.CalculateRpeatValues(ds, ds.Relations["ElementLines"],
+                                            ds.Relations["Repeats"], (int)mStartingSamplesRow);
                                 }
                                 if (trpts.Rows.Count == 0)
                                     ds.Tables.Remove(trpts);
@@ -817,9 +820,8 @@ namespace LorraRio.Data
         /// <returns>Returns true if successful, false otherwise.</returns>
         public override bool RefreshSetupParams(string templateName)
         {
-            SampleBrowserParam isetup = (SampleBrowserParam)mISetupParams;
-
             bool retval = base.RefreshSetupParams(templateName);
+            SampleBrowserParam isetup = (SampleBrowserParam)mISetupParams;
             if (retval && isetup.IsRefreshNewSamplesState)
             {
                 if (mRefreshLastID == -1)
