@@ -23,8 +23,13 @@ namespace LorraRio.Tests
 			public readonly List<string> Data = new List<string>();
 			public ManualResetEvent Release = new ManualResetEvent(true);
 
-			public Host(BSTier tier, IMonitor monitor)
+			public readonly BSTier Tier;
+			public readonly IMonitor Monitor;
+
+			public Host(BSTier tier)
 			{
+				Tier = tier;
+				IMonitor monitor = Monitor = (IMonitor) tier.GetDepSessionObject();
 				monitor.SetNewDataDelegate(args =>
 				{
 					if (args.AcqType == MonitorAcqType.Realtime)
@@ -42,7 +47,7 @@ namespace LorraRio.Tests
 				lock (this)
 				{
 					list.Add(item);
-					Monitor.PulseAll(this);
+					System.Threading.Monitor.PulseAll(this);
 				}
 			}
 
@@ -57,7 +62,7 @@ namespace LorraRio.Tests
 				lock (this)
 				{
 					while (!list.Any(match))
-						Assert.True(Monitor.Wait(this, end - DateTime.Now), "waited in " + String.Join("; ", list));
+						Assert.True(System.Threading.Monitor.Wait(this, end - DateTime.Now), "waited in " + String.Join("; ", list));
 				}
 			}
 		}
@@ -67,9 +72,9 @@ namespace LorraRio.Tests
 		{
 			using (TestDatabase db = new TestDatabase())
 			{
-				BSTier tier = db.Open("Monitor");
-				IMonitor monitor = (IMonitor) tier.GetDepSessionObject();
-				Host host = new Host(tier, monitor);
+				Host host = new Host(db.Open("Monitor"));
+				BSTier tier = host.Tier;
+				IMonitor monitor = host.Monitor;
 				monitor.SetupMonitor(false, 1, 3);
 				Assert.True(monitor.StartMonitoring());
 				Assert.True(monitor.MonitorStatus());
@@ -95,9 +100,9 @@ namespace LorraRio.Tests
 		{
 			using (TestDatabase db = new TestDatabase())
 			{
-				BSTier tier = db.Open("Monitor");
-				IMonitor monitor = (IMonitor) tier.GetDepSessionObject();
-				Host host = new Host(tier, monitor);
+				Host host = new Host(db.Open("Monitor"));
+				BSTier tier = host.Tier;
+				IMonitor monitor = host.Monitor;
 				host.Release.Reset();
 				monitor.SetupMonitor(false, 1, 1);
 				monitor.StartMonitoring();
@@ -121,9 +126,9 @@ namespace LorraRio.Tests
 		{
 			using (TestDatabase db = new TestDatabase())
 			{
-				BSTier tier = db.Open("Monitor");
-				IMonitor monitor = (IMonitor) tier.GetDepSessionObject();
-				Host host = new Host(tier, monitor);
+				Host host = new Host(db.Open("Monitor"));
+				BSTier tier = host.Tier;
+				IMonitor monitor = host.Monitor;
 				MonitorBrowserParam param = (MonitorBrowserParam) tier.SetupParams;
 				param.FilterList.Add("Grade", "= 'B'");
 				param.FilterList.Add("SampleStatus", "= 'Concentration'");
@@ -154,9 +159,9 @@ namespace LorraRio.Tests
 		{
 			using (TestDatabase db = new TestDatabase())
 			{
-				BSTier tier = db.Open("Monitor");
-				IMonitor monitor = (IMonitor) tier.GetDepSessionObject();
-				Host host = new Host(tier, monitor);
+				Host host = new Host(db.Open("Monitor"));
+				BSTier tier = host.Tier;
+				IMonitor monitor = host.Monitor;
 				tier.GetSessionData();
 				monitor.SetupMonitor(true, 1, 5);
 				monitor.StartMonitoring();
@@ -210,11 +215,10 @@ namespace LorraRio.Tests
 			{
 				BSTier tier = new AddInManager().GetBSTier(new BSTierInfo("LorraRio", "Monitor"));
 				tier.OpenSession(new DBConnection("Data Source=" + db.File + ".missing"));
-				IMonitor monitor = (IMonitor) tier.GetDepSessionObject();
-				Host host = new Host(tier, monitor);
+				Host host = new Host(tier);
 				tier.AddMonitorMessage("calibration due");
 				tier.AddMonitorSampleStatus("S1 done");
-				Assert.False(monitor.StartMonitoring());
+				Assert.False(host.Monitor.StartMonitoring());
 				Assert.Equal(new[] { "calibration due", "status: S1 done", "Database Test Connection failure, Make sure SQL "
 					+ "Server is running and there are no network problems" }, host.Messages);
 			}

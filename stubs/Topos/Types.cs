@@ -3,7 +3,7 @@ using System.Data.SqlClient;
 
 namespace Topos.DatabaseTypes
 {
-	public enum ProviderType { SQLServer, Oracle }
+	public enum ProviderType { Oracle }
 }
 
 namespace Topos.TPDBConnection
