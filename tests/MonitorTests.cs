@@ -101,7 +101,6 @@ namespace LorraRio.Tests
 			using (TestDatabase db = new TestDatabase())
 			{
 				Host host = new Host(db.Open("Monitor"));
-				BSTier tier = host.Tier;
 				IMonitor monitor = host.Monitor;
 				host.Release.Reset();
 				monitor.SetupMonitor(false, 1, 1);
