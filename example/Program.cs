@@ -60,6 +60,10 @@ namespace LorraRioHost
 				{
 					Print("Error: " + Describe(ex));
 				}
+				catch (FormatException ex)
+				{
+					Print("Error: " + ex.Message);
+				}
 			}
 			if (sMonitor != null)
 				sMonitor.StopMonitoring();

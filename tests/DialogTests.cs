@@ -92,6 +92,9 @@ namespace LorraRio.Tests
 				Assert.Equal(new object[] { 8 }, param.SampleIDs.ToArray());
 				Assert.True(param.GetStats);
 				Assert.Equal(DateTime.Today.AddDays(-13), param.StartDate);
+
+				Assert.True(WithDialog<SampleBrowserDlg, bool>(tier.ShowSetup, dlg => Click(dlg, "buttonOK")));
+				Assert.Equal(new object[] { 8 }, param.SampleIDs.ToArray());
 			}
 		}
 

@@ -41,6 +41,10 @@ namespace LorraRio.Tests
 				output = Run(0, "browse\nquit\nget\n", db.File + ".missing", "Sample");
 				Assert.Contains("Error: Failed getting Browser Data - Failed Loading Sample Data - Cannot open the database", output);
 				Assert.Contains("Data Type 'Spectrum' could not be found", Run(1, "", db.File, "Spectrum"));
+
+				output = Run(0, "start 1 x\nstatus\n", db.File, "Monitor");
+				Assert.Contains("Error: ", output);
+				Assert.Contains("Monitoring: False", output);
 			}
 		}
 	}

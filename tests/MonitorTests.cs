@@ -134,7 +134,9 @@ namespace LorraRio.Tests
 				monitor.SetupMonitor(false, 1, 1);
 				monitor.StartMonitoring();
 
+				db.Execute("INSERT INTO ANALYSISIDENT VALUES (11, 'status', 'done')");
 				db.AddSample(11, "A");
+				host.WaitFor(host.Messages, m => m.StartsWith("Failed getting Monitor Data"));
 				db.AddSample(12, "B");
 				host.WaitFor(host.Data, "DefaultEach 12");
 

@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Sherpa;
 using Sherpa.SherpaBSTier;
+using Topos.ToposExceptions;
 using LorraRio.Data;
 using Xunit;
 
@@ -81,6 +82,16 @@ namespace LorraRio.Tests
 				Assert.Equal(2, Element(ds, 3, "Fe")["OrderNo"]);
 				Assert.Equal("Cnt", Element(ds, 8, "Al")["Units"]);
 				Assert.Equal(3, ds.Tables["ElementLines"].Rows.Count);
+
+				BSTier tier = db.Open("Sample");
+				tier.GetBrowserData();
+				SampleBrowserParam param = (SampleBrowserParam) tier.SetupParams;
+				param.SampleIDs.Clear();
+				param.RefDateTimeParams.BackwardCompInit("Range", 0, 0, new DateTime(2030, 1, 1), new DateTime(2030, 2, 1));
+				param.InitStartEndDates();
+				ds = tier.GetSessionData();
+				Assert.Equal(0, ds.Tables["Samples"].Rows.Count);
+				Assert.Equal(0, ds.Tables["ElementLines"].Rows.Count);
 			}
 		}
 
@@ -175,8 +186,30 @@ namespace LorraRio.Tests
 				monitorLoaded.RefreshSetupParams(template);
 				ColFilterList filters = ((MonitorBrowserParam) monitorLoaded.SetupParams).FilterList;
 				Assert.Equal("([Grade] = 'A')", filters.BuildDataViewFilters());
+
+				using (Stream stream = File.Create(template))
+					new BinaryFormatter().Serialize(stream, new Intruder());
+				foreach (string dataType in new[] { "Sample", "Monitor" })
+					Assert.Throws<BSTierException>(() => db.Open(dataType).RefreshSetupParams(template));
+				Assert.False(Intruder.Made);
 				File.Delete(template);
 			}
+		}
+
+		/// <summary>A type that no query template holds.</summary>
+		[Serializable]
+		class Intruder : ISerializable
+		{
+			public static bool Made;
+
+			public Intruder() {}
+
+			protected Intruder(SerializationInfo info, StreamingContext context)
+			{
+				Made = true;
+			}
+
+			public void GetObjectData(SerializationInfo info, StreamingContext context) {}
 		}
 
 		/// <summary>A template as an older version wrote it.</summary>
@@ -231,7 +264,7 @@ namespace LorraRio.Tests
 		}
 
 		[Fact]
-		public void UnitsFollowTheSampleStatus()
+		public void UnitsTypesAndReportValuesFollowTheDatabaseValues()
 		{
 			DataSet ds = new DataSet();
 			DataTable samples = ds.Tables.Add("Samples");
@@ -247,10 +280,23 @@ namespace LorraRio.Tests
 				samples.Rows.Add(i, statuses[i]);
 				lines.Rows.Add(i, "ppm");
 			}
+			samples.Rows.Add(9, DBNull.Value);
+			lines.Rows.Add(9, "ppm");
 			DataRelation relation = ds.Relations.Add(samples.Columns[0], lines.Columns[0]);
 
 			new DiaUtils().TranslateUnits(samples, "Status", 0, lines, "Units", relation);
-			Assert.Equal(new object[] { "%", "Cnt", "", "%", "ppm" }, lines.Rows.Cast<DataRow>().Select(r => r["Units"]));
+			Assert.Equal(new object[] { "%", "Cnt", "", "%", "ppm", "ppm" }, lines.Rows.Cast<DataRow>().Select(r => r["Units"]));
+
+			foreach (int type in Enum.GetValues(typeof(DataDef.SmplType)))
+				Assert.Equal(type, DiaUtils.SmplTypeToInt(DiaUtils.SmplTypeToString(type)));
+
+			DataTable values = new DataTable();
+			values.Columns.Add("CalibFlag", typeof(string));
+			values.Columns.Add("QualityFlag", typeof(string));
+			values.Columns.Add("Results", typeof(double));
+			values.Rows.Add(DBNull.Value, "*", 1.5);
+			new DiaUtils().CreateRptValues(values, 0);
+			Assert.Equal("*1.5", values.Rows[0]["RptResults"]);
 		}
 	}
 }

@@ -83,11 +83,11 @@ namespace LorraRio.Data
 
                 foreach(string item in smplBrwParam.QualityList) 
                 {
-                    if (itemNo++ != 1)
-                        sb.Append(" OR ");
                     components = splitColon.Split(item);
                     if (components.Length == 2)
                     {
+                        if (itemNo++ != 1)
+                            sb.Append(" OR ");
                         string qualityName = "@Quality" + itemNo;
                         string versionName = "@QualiVer" + itemNo;
                         sb.Append(string.Format("(Quality = {0} AND QualiVer = {1})", qualityName, versionName));
@@ -95,7 +95,7 @@ namespace LorraRio.Data
                         qualityParams.Add(new SqlParameter(versionName, components[1]));
                     }
                 }
-                sb.Append(")");
+                sb.Append(itemNo == 1 ? "1 = 1)" : ")");
             }
 
             sb.Append(" ORDER BY S.AnalysisNo");
@@ -111,6 +111,7 @@ namespace LorraRio.Data
                 {
                     ret = LoadDataSet(dataSet, cmd);
                     smplBrwParam.SampleIDs.Clear();
+                    smplBrwParam.ManualWhereList = "(NULL) ";    // no sample found: the loaders load none
                     if (ret > 0 && dataSet.Tables.Contains("Samples"))
                     {
                         DataTable table = dataSet.Tables["Samples"];

@@ -179,6 +179,7 @@ namespace LorraRio.Data
 			try
 			{
 				BinaryFormatter bf = new BinaryFormatter();
+				bf.Binder = new QueryParamBinder();
 				mMonBrwParam = (MonitorBrowserParam) bf.Deserialize(stream);
 		
 				if(mMonBrwParam == null)
@@ -373,14 +374,21 @@ namespace LorraRio.Data
 												if(identTbl != null && identTbl.Rows.Count > 0) 
 												{
 													mDS.Tables.Add(mMonTbl);
-													AddRelation(mDS , 
-														"Samples", "AnalysisNo", "IDENT", "AnalysisNo" , 
-														"SamplesIdents", false);
+													try
+													{
+														AddRelation(mDS , 
+															"Samples", "AnalysisNo", "IDENT", "AnalysisNo" , 
+															"SamplesIdents", false);
 
-													mDiaUtils.ResolveIdents(mDS, (int) MODULE.BIOPROCESS);
-													
-													mDS.Relations.Remove("SamplesIdents");
-													mDS.Tables.Remove(mMonTbl);
+														mDiaUtils.ResolveIdents(mDS, (int) MODULE.BIOPROCESS);
+													}
+													finally
+													{
+														// the monitor table goes back out even if resolving failed, else every later pass fails
+														if(mDS.Relations.Contains("SamplesIdents"))
+															mDS.Relations.Remove("SamplesIdents");
+														mDS.Tables.Remove(mMonTbl);
+													}
 												}
 												
 												if(identTbl != null)
@@ -787,6 +795,7 @@ namespace LorraRio.Data
 			monitorBrwDlg.ShowDialog();
 
 			bool cancel = monitorBrwDlg.GetChangeStatus();
+			monitorBrwDlg.Dispose();
 
 			// If user cancels out, restore previous setting
 			if(!cancel && mSaveBrwParams != null && mSaveBrwParams.Length > 0) 

@@ -228,12 +228,11 @@ namespace LorraRio.Data
                         mFilterList.Add(Convert.ToString(row.Cells[0].Value), Convert.ToString(row.Cells[1].Value));
                 }
             }
-            else if (DataSetRef == null)
-                mSmplParam.SampleIDs.Clear();
-            else if (this.gridRecords.SelectedRows.Count > 0)
+            else if (DataSetRef != null)
             {
                 ArrayList ids = new ArrayList();
-                foreach (DataGridViewRow row in this.gridRecords.SelectedRows)
+                foreach (DataGridViewRow row in this.gridRecords.SelectedRows.Count > 0
+                    ? (IList) this.gridRecords.SelectedRows : this.gridRecords.Rows)
                     ids.Add(row.Cells["AnalysisNo"].Value);
                 ids.Sort();
                 mSmplParam.SampleIDs = ids;

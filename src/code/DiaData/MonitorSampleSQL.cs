@@ -100,16 +100,15 @@ namespace LorraRio.Data
             sb.Append(" AND (");
             foreach (string name in sbp.QualityList)
             {
-               if (cnt++ != 1)
-                  sb.Append(" OR ");
-
                namever = regex.Split(name);
                if (namever.Length == 2)
                {
+                  if (cnt++ != 1)
+                     sb.Append(" OR ");
                   sb.Append("(" + String.Format("Quality = '{0}' AND QualiVer = '{1}'", namever[0].Replace("'", "''"), namever[1].Replace("'", "''")) + ")");
                }
             }
-            sb.Append(")");
+            sb.Append(cnt == 1 ? "1 = 1)" : ")");
          }
 
          sb.Append(" ORDER BY S.AnalysisNo DESC");
@@ -173,16 +172,15 @@ namespace LorraRio.Data
                sb.Append(" AND (");
                foreach (string name in sbp.QualityList)
                {
-                  if (cnt++ != 1)
-                     sb.Append(" OR ");
-
                   namever = regex.Split(name);
                   if (namever.Length == 2)
                   {
+                     if (cnt++ != 1)
+                        sb.Append(" OR ");
                      sb.Append("(" + String.Format("Quality = '{0}' AND QualiVer = '{1}'", namever[0].Replace("'", "''"), namever[1].Replace("'", "''")) + ")");
                   }
                }
-               sb.Append(")");
+               sb.Append(cnt == 1 ? "1 = 1)" : ")");
             }
 
             sb.Append(" ORDER BY S.AnalysisNo");

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
+using Sherpa;
 using Sherpa.DataTierInterface;
 using Topos.ToposExceptions;
 using System.IO;
@@ -344,6 +345,25 @@ namespace LorraRio.Data
          {
             throw new BSTierException("Failed Saving Session Query Params", ex);
          }
+      }
+   }
+
+   /// <summary>
+   /// Reads a query template: lets in only the types that query parameters are written with.
+   /// </summary>
+   public class QueryParamBinder : SerializationBinder
+   {
+      static readonly Type[] mTypes = { typeof(SampleBrowserParam), typeof(MonitorBrowserParam),
+         typeof(DateTimeParams), typeof(ColFilterList), typeof(ArrayList) };
+
+      public override Type BindToType(string assemblyName, string typeName)
+      {
+         foreach (Type type in mTypes)
+         {
+            if (type.FullName == typeName)
+               return type;
+         }
+         throw new SerializationException("Query Parameters can not hold " + typeName);
       }
    }
 }

@@ -105,9 +105,9 @@ namespace LorraRio.Data
 					return (int)DataDef.SmplType.Single ;
 				case "Average":
 					return (int)DataDef.SmplType.Average;
-				case "StdDeviation":
+				case "Std":
 					return (int)DataDef.SmplType.Std ;
-				case "RSD":
+				case "RelStd":
 					return (int)DataDef.SmplType.RelStd ;
 				default:
 					return -1;
@@ -174,6 +174,8 @@ namespace LorraRio.Data
 					for (int i = srcStartRow; i < srcTbl.Rows.Count; i ++)
 					{
 						row = srcTbl.Rows[i];
+						if (row[srcFldIndex] == System.DBNull.Value)
+							continue;
 						v = (short)row[srcFldIndex];
 						if (v >= (int)DataDef.SmplStatus.Conc && v <= (int)DataDef.SmplStatus.SSEMITRSD)
 						{
@@ -270,8 +272,8 @@ namespace LorraRio.Data
 					{
 						DataRow dr = dt.Rows[i];
 						
-						calibF1 = (string)dr[calibF];
-						quali1 = (string)dr[quali];
+						calibF1 = Convert.ToString(dr[calibF]);
+						quali1 = Convert.ToString(dr[quali]);
 						if (dr[rst] != System.DBNull.Value)
 						{
 							string formatRst;

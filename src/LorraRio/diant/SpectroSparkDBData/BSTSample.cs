@@ -544,6 +544,7 @@ namespace LorraRio.Data
             try
             {
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new QueryParamBinder();
                 isetup = (SampleBrowserParam)bf.Deserialize(stream);
                 if (isetup == null)
                 {
