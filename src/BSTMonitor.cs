@@ -13,7 +13,6 @@ using Sherpa.SherpaBSTier;
 using Topos.TPDataTier;
 using Topos.ToposUtilities;
 using Topos.ToposExceptions;
-using Topos.SpectroDataObjTypes;
 using Topos.TPDBConnection;
 
 using System.Data;
@@ -355,8 +354,8 @@ namespace LorraRio.Data
 									}
 									else
 									{
-										mDiaUtils.TranslateSampleStatus(mMonTbl, (int) MODULE.BIOPROCESS);
-										mDiaUtils.TranslateSampleType(mMonTbl,   (int) MODULE.BIOPROCESS);
+										mDiaUtils.TranslateSampleStatus(mMonTbl, 0);
+										mDiaUtils.TranslateSampleType(mMonTbl, 0);
 
 										mMonBrwParam.ManualWhereList = 
 											BuildManualWhereList(mMonTbl, "AnalysisNo");
@@ -380,7 +379,7 @@ namespace LorraRio.Data
 															"Samples", "AnalysisNo", "IDENT", "AnalysisNo" , 
 															"SamplesIdents", false);
 
-														mDiaUtils.ResolveIdents(mDS, (int) MODULE.BIOPROCESS);
+														mDiaUtils.ResolveIdents(mDS, 0);
 													}
 													finally
 													{

@@ -1,4 +1,4 @@
-// Stand-in for the host framework (Topos): connection description, provider and module types, utilities.
+// Stand-in for the host framework (Topos): connection description, provider type, utilities.
 using System.Data.SqlClient;
 
 namespace Topos.DatabaseTypes
@@ -40,9 +40,4 @@ namespace Topos.Utility
 namespace Topos.ToposUtilities
 {
 	public enum MonitorAcqType { DefaultEach, Realtime }
-}
-
-namespace Topos.SpectroDataObjTypes
-{
-	public enum MODULE { BIOPROCESS = 0 }
 }
