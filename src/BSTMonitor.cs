@@ -223,8 +223,7 @@ namespace LorraRio.Data
 
 		protected override DataSet GetData()
 		{	
-			DataSet ds = new DataSet();
-			return ds;
+			return new DataSet();
 		}
 
 		#endregion
@@ -783,8 +782,8 @@ namespace LorraRio.Data
 
 		public bool SetupMonitorQuery() 
 		{
-			MonitorBrowserDlg monitorBrwDlg = new MonitorBrowserDlg((BSTier)this,
-				mISetupParams, (IMonitorBrowser)this);
+			MonitorBrowserDlg monitorBrwDlg = new MonitorBrowserDlg(this,
+				mISetupParams, this);
 
 			// Backup previous query settings incase user cancels out 
 			mSaveBrwParams = new MemoryStream();
@@ -853,14 +852,12 @@ namespace LorraRio.Data
 
 		public override void AddMonitorMessage(string msg)
 		{
-			MonitorMsgEventArg args = new MonitorMsgEventArg(msg);
-			SendMonitorMessage(args);
+			SendMonitorMessage(new MonitorMsgEventArg(msg));
 		}
 
 		public override void AddMonitorSampleStatus(string msg)
 		{
-			MonitorMsgEventArg args = new MonitorMsgEventArg(msg, true);
-			SendMonitorMessage(args);
+			SendMonitorMessage(new MonitorMsgEventArg(msg, true));
 		}
 
 		public void MonitorDispose() 

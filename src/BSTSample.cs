@@ -240,15 +240,13 @@ namespace LorraRio.Data
             int rptsAnalysisNo = -1;
             int rptsRepeat = -1;
             int rptsResults = -1;
-            int j;
             int currSmplId;
             int currElemID;
-            int currRId;
             int smplAnalysis;
             int splIdx = startSplRow;
             int rptIdx = startRptRow;
             SampleData smd;
-            int i, k;
+            int k;
             int marker = 0;
 
             Hashtable ht = new Hashtable();
@@ -524,8 +522,7 @@ namespace LorraRio.Data
         /// <returns>Reference to a new SampleBrowserDlg</returns>
         protected override IBSTierSetup InvokeBSTierSetup()
         {
-            SampleBrowserDlg setup = new SampleBrowserDlg(this, mISetupParams);
-            return setup;
+            return new SampleBrowserDlg(this, mISetupParams);
         }
 
         /// <summary>
@@ -533,8 +530,7 @@ namespace LorraRio.Data
         /// </summary>
         protected override ISetupParams EstablishSetupParams()
         {
-            SampleBrowserParam isetup = new SampleBrowserParam();
-            mISetupParams = isetup;
+            mISetupParams = new SampleBrowserParam();
             return mISetupParams;
         }
 
@@ -620,8 +616,8 @@ namespace LorraRio.Data
 			{
                 SampleBrowserParam sbParam = (SampleBrowserParam)mISetupParams;
 				mIGetDataSample.GetSessionData(ds,  mISetupParams);
-                mDiaUtils.TranslateSampleStatus(ds, (int)mStartingSamplesRow);
-                mDiaUtils.TranslateSampleType(ds, (int)mStartingSamplesRow);
+                mDiaUtils.TranslateSampleStatus(ds, mStartingSamplesRow);
+                mDiaUtils.TranslateSampleType(ds, mStartingSamplesRow);
 				
 				if (sbParam.GetElements)
 				{
@@ -672,7 +668,7 @@ namespace LorraRio.Data
                                 if (trpts.Rows.Count > mStartRepeatsRow)
                                 {
                                     this.BuildElemRepRelation(ds, ds.Relations["ElementLines"],
-                                        (int)mStartingSamplesRow, (int)mStartRepeatsRow);
+                                        mStartingSamplesRow, mStartRepeatsRow);
                                     if (trpts.Rows.Count > mStartRepeatsRow)
                                         mDiaUtils.CreateRptValues(trpts, mStartRepeatsRow);
                                     if (trpts.Rows.Count > 0)
@@ -680,7 +676,7 @@ namespace LorraRio.Data
                                             "Repeats", "ElemID", "Repeats", false);
                                     if (trpts.Rows.Count > 0 && !sbParam.GetStats)
                                         this.CalculateRpeatValues(ds, ds.Relations["ElementLines"],
-                                            ds.Relations["Repeats"], (int)mStartingSamplesRow);
+                                            ds.Relations["Repeats"], mStartingSamplesRow);
                                 }
                                 if (trpts.Rows.Count == 0)
                                     ds.Tables.Remove(trpts);
@@ -787,7 +783,6 @@ namespace LorraRio.Data
             try
             {
                 mIGetDataSample.GetBrowserData(ds, mISetupParams);
-                SampleBrowserParam sbParam = (SampleBrowserParam)mISetupParams;
                 mDiaUtils.TranslateSampleStatus(ds, 0);
                 mDiaUtils.TranslateSampleType(ds, 0);
 

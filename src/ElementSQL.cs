@@ -23,8 +23,6 @@ namespace LorraRio.Data
         {
             SampleBrowserParam smplBrwParam = (SampleBrowserParam) brParam;
             string rptWhereList = smplBrwParam.ManualWhereList;
-            DateTime startDate = smplBrwParam.StartDate;
-            DateTime endDate = smplBrwParam.EndDate;
 
             StringBuilder sb = new StringBuilder("SELECT AV.AnalysisNo, AV.ItemName AS [Element], ItemValue AS [Results], ");
             sb.Append(" AV.Dimension AS [Units], Instrument, CalibrationFlag AS [CalibFlag], QualityFlag, DH.DisplayNo AS [OrderID], DD.LfdNummer AS [OrderNo]");
@@ -59,8 +57,7 @@ namespace LorraRio.Data
 
         public bool ValidateData(int RecordId)
         {
-            bool ret = false;
-            return ret;
+            return false;
         }
     }
 }

@@ -24,7 +24,7 @@ namespace LorraRio.Data
         {
             mIMonBrowser = iMonBrowser;
 
-            this.InitMonitorMode((ArrayList) null);
+            this.InitMonitorMode(null);
             this.RemoveWizardInstruct((int) BrowserWizardInstruct.BC_Records);
         }
 

@@ -20,7 +20,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                iGetData = (IGetData) new SampleSQL (Connection);
+                iGetData = new SampleSQL (Connection);
                 iGetData.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iGetData; 
             }
@@ -31,7 +31,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                iGetData = (IGetData) new SQLSampleRepeats (Connection);
+                iGetData = new SQLSampleRepeats (Connection);
                 iGetData.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iGetData; 
             }
@@ -43,7 +43,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                iGetData = (IGetData) new ElementSQL (Connection);
+                iGetData = new ElementSQL (Connection);
                 iGetData.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iGetData; 
             }
@@ -54,7 +54,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                iGetData = (IGetData) new RepeatSQL (Connection);
+                iGetData = new RepeatSQL (Connection);
                 iGetData.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iGetData; 
             }
@@ -65,7 +65,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                iGetData = (IGetData) new IdentSQL (Connection);
+                iGetData = new IdentSQL (Connection);
                 iGetData.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iGetData; 
             }
@@ -76,7 +76,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                IGetDataMonitor iMonGet = (IGetDataMonitor) new MonitorSampleSQL (Connection);
+                IGetDataMonitor iMonGet = new MonitorSampleSQL (Connection);
                 iMonGet.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iMonGet; 
             }
@@ -88,7 +88,7 @@ namespace LorraRio.Data
         {
             if (Connection != null)
             {
-                IGenPurpose iGen = (IGenPurpose) new GenPurposeSQL (Connection);
+                IGenPurpose iGen = new GenPurposeSQL (Connection);
                 iGen.RestrictConnectionErrorMsg = IsCriticalEncryption;
                 return iGen; 
             }

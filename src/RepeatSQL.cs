@@ -22,10 +22,6 @@ namespace LorraRio.Data
         public void GetSessionDataManual(DataSet dataSet, ISetupParams brParam)
         {
             SampleBrowserParam smplBrwParam = (SampleBrowserParam) brParam;
-            string rptWhereList = smplBrwParam.ManualWhereList;
-            DateTime startDate = smplBrwParam.StartDate;
-            DateTime endDate = smplBrwParam.EndDate;
-
             StringBuilder sb = new StringBuilder("SELECT SV.AnalysisNo, S.DIADateTime AS [AcquireDate], ItemName AS [Element], ItemValue AS [Results], ");
             sb.Append(" Dimension AS [Units], Instrument, CalibrationFlag AS [CalibFlag], QualityFlag ");
             sb.Append(" FROM dia.ANALYSISVALUES SV");
@@ -60,8 +56,7 @@ namespace LorraRio.Data
 
         public bool ValidateData(int RecordId)
         {
-            bool ret = false;
-            return ret;
+            return false;
         }
 
     }

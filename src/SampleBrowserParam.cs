@@ -216,7 +216,7 @@ namespace LorraRio.Data
          int cnt = 0;
          foreach (int statusID in mSampleStatusIds)
          {
-            data[cnt++] = DiaUtils.SmplStatusToString((int) statusID);
+            data[cnt++] = DiaUtils.SmplStatusToString(statusID);
          }
          return data;
       }
@@ -226,15 +226,14 @@ namespace LorraRio.Data
          int cnt = 0;
          foreach (int statusID in mSampleStatusIds)
          {
-            data[cnt++] = (int) statusID;
+            data[cnt++] = statusID;
          }
          return data;
       }
 
       private int ConvertV1StatusToV2Status(int statusID)
       {
-         int id = statusID;
-         switch (id)
+         switch (statusID)
          {
             case 1:
                return 4;
@@ -320,7 +319,7 @@ namespace LorraRio.Data
          int cnt = 0;
          foreach (int smplid in base.SampleIDs)
          {
-            data[cnt++] = (int) smplid;
+            data[cnt++] = smplid;
          }
          return data;
       }

@@ -163,8 +163,7 @@ namespace LorraRio.Data
 
         public bool ValidateData(int RecordId)
         {
-            bool ret = false;
-            return ret;
+            return false;
         }
     }
 }
