@@ -723,7 +723,7 @@ namespace LorraRio.Data
 					mLastEvalSampleCnt  = 0;
 
 					mDataSet = new DataSet();
-					mIGetMonitorDataSample.ClearSQLStatments(); // Clears cached data
+					mIGetMonitorDataSample.ClearSQLStatements(); // Clears cached data
 					int lastRow= mIGetMonitorDataSample.GetLastRow(mMonTbl, mISetupParams);
 					if(lastRow != -1)
 						mLastProcID = lastRow;

@@ -383,7 +383,7 @@ namespace LorraRio.Data
             }
         }
 
-        private void CalculateRpeatValues(DataSet ds, DataRelation splEleRel, 
+        private void CalculateRepeatValues(DataSet ds, DataRelation splEleRel, 
             DataRelation elemRptRel, int startSplRow)
         {
             DataTable tSmpls = null;
@@ -675,7 +675,7 @@ namespace LorraRio.Data
                                         this.AddRelation(ds, "ElementLines", "ElemID",
                                             "Repeats", "ElemID", "Repeats", false);
                                     if (trpts.Rows.Count > 0 && !sbParam.GetStats)
-                                        this.CalculateRpeatValues(ds, ds.Relations["ElementLines"],
+                                        this.CalculateRepeatValues(ds, ds.Relations["ElementLines"],
                                             ds.Relations["Repeats"], mStartingSamplesRow);
                                 }
                                 if (trpts.Rows.Count == 0)
@@ -856,10 +856,10 @@ namespace LorraRio.Data
 
         public override void TestConnection()
         {
-            IGenPurpose ggQry = mProviderDia.GetGenPurpose();
+            IGenPurpose genQry = mProviderDia.GetGenPurpose();
             try
             {
-                ggQry.TestConnection();
+                genQry.TestConnection();
             }
             catch (DataTierException dte)
             {

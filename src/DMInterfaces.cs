@@ -10,7 +10,7 @@ namespace LorraRio.Data
 		int GetLastRow(DataTable tbl, ISetupParams brParam);
 		int GetRowCount(DataTable tbl, ISetupParams brParam, int fromID);
 		int GetDataRowRange(DataTable tbl, ISetupParams brParam, int fromID, int toID);
-		void ClearSQLStatments();
+		void ClearSQLStatements();
 		bool RestrictConnectionErrorMsg{get; set;}
 	}
 }

@@ -29,9 +29,9 @@ namespace LorraRio.Data
 
 		}
 
-		public static string SmplStatusToString(int unit)
+		public static string SmplStatusToString(int status)
 		{
-			switch (unit)
+			switch (status)
 			{
 				case (int)DataDef.SmplStatus.Conc :
 					return "Concentration";
@@ -55,9 +55,9 @@ namespace LorraRio.Data
 					return null;
 			}
 		}
-		public static int SmplStatusToInt(string unit)
+		public static int SmplStatusToInt(string status)
 		{
-			switch (unit)
+			switch (status)
 			{
 				case "Concentration":
 					return (int)DataDef.SmplStatus.Conc;
@@ -81,9 +81,9 @@ namespace LorraRio.Data
 					return -1;
 			}
 		}
-		public static string SmplTypeToString(int unit)
+		public static string SmplTypeToString(int type)
 		{
-			switch (unit)
+			switch (type)
 			{
 				case (int)DataDef.SmplType.Single :
 					return "Single";
@@ -97,9 +97,9 @@ namespace LorraRio.Data
 					return null;
 			}
 		}
-		public static int SmplTypeToInt(string unit)
+		public static int SmplTypeToInt(string type)
 		{
-			switch (unit)
+			switch (type)
 			{
 				case "Single":
 					return (int)DataDef.SmplType.Single ;

@@ -39,7 +39,7 @@ namespace LorraRio.Data
       }
 
 
-      public void ClearSQLStatments()
+      public void ClearSQLStatements()
       {
          mGetDataRowRangeQuery = null;
       }

@@ -204,9 +204,9 @@ namespace LorraRio.Data
       {
          mSampleStatusIds.Clear();
       }
-      public void SmplStatusPropAdd(string typename)
+      public void SmplStatusPropAdd(string status)
       {
-         int tmp = DiaUtils.SmplStatusToInt(typename);
+         int tmp = DiaUtils.SmplStatusToInt(status);
          if (tmp != -1)
             mSampleStatusIds.Add(tmp);
       }
@@ -288,9 +288,9 @@ namespace LorraRio.Data
       {
          mQualityNames.Clear();
       }
-      public void QualityPropAdd(string method)
+      public void QualityPropAdd(string quality)
       {
-         mQualityNames.Add(method);
+         mQualityNames.Add(quality);
       }
       public string[] QualityPropList()
       {
