@@ -156,17 +156,17 @@ namespace LorraRio.Data
                 smplData.mId = currSmplId;
                 smplData.mType = currType;
 
-                if (currType == 2 || currType == 3)
+                if (currType == (int)DataDef.SmplType.Std || currType == (int)DataDef.SmplType.RelStd)
                 {
                     savedXSmplIds.Add(smplData);
                     continue;
                 }
-                else if (currType != 0 && currType != 1)
+                else if (currType != (int)DataDef.SmplType.Single && currType != (int)DataDef.SmplType.Average)
                     continue;
 
                 smplNo = irow[smplNoOrdinal].ToString();
 
-                if (!bFirst && currType == 0 && currSmplId == (lastSmplId - 1) 
+                if (!bFirst && currType == (int)DataDef.SmplType.Single && currSmplId == (lastSmplId - 1) 
                     && currSmplNo == smplNo)
                 {
                     lastSmplId = currSmplId;
@@ -177,15 +177,15 @@ namespace LorraRio.Data
                 else if (!bFirst)
                 {
                     bFirst = true;
-                    if (prevType == 1 && currType == 0 
+                    if (prevType == (int)DataDef.SmplType.Average && currType == (int)DataDef.SmplType.Single 
                         && mAvgRptList.Count > 0 && !bIsSpecAvgRpt)
                         mAvgRptList.RemoveAt(0);
                 }
 
                 //Average repeat
-		        if (bFirst &&  currType == 1)
+		        if (bFirst &&  currType == (int)DataDef.SmplType.Average)
 				{
-                    if (prevType == 1 && mAvgRptList.Count > 0
+                    if (prevType == (int)DataDef.SmplType.Average && mAvgRptList.Count > 0
                         && !bIsSpecAvgRpt)
                         mAvgRptList.RemoveAt(0);
 						
@@ -302,7 +302,7 @@ namespace LorraRio.Data
                 {
                     smd = (SampleData)mAvgRptList[k];
 
-                    if (smd.mType == 1)
+                    if (smd.mType == (int)DataDef.SmplType.Average)
                     {
                         smplAnalysis = smd.mId;
 
@@ -315,7 +315,7 @@ namespace LorraRio.Data
                                 if ((k+1) < mAvgRptList.Count)
                                 {
                                     SampleData smpd = (SampleData)mAvgRptList[k+1];
-                                    if (smpd.mType == 0)
+                                    if (smpd.mType == (int)DataDef.SmplType.Single)
                                         marker = smpd.mId - 1;
                                 }
                                 ht.Clear();
@@ -330,7 +330,7 @@ namespace LorraRio.Data
                             }
                         }
                     }
-                    else if (smd.mType == 0)
+                    else if (smd.mType == (int)DataDef.SmplType.Single)
                     {
                         currSmplId = smd.mId;
 
@@ -353,7 +353,7 @@ namespace LorraRio.Data
                             }
                         }
                     }
-                    else if (smd.mType == 2 || smd.mType == 3)
+                    else if (smd.mType == (int)DataDef.SmplType.Std || smd.mType == (int)DataDef.SmplType.RelStd)
                     {
                         currSmplId = smd.mId;
 
@@ -369,9 +369,9 @@ namespace LorraRio.Data
                                 if (o != null)
                                 {
                                     elemRow = (DataRow)o;
-                                    if (smd.mType == 2)
+                                    if (smd.mType == (int)DataDef.SmplType.Std)
                                         elemRow[elemsStdDev] = (double)rptRow[rptsResults];
-                                    else if (smd.mType == 3)
+                                    else if (smd.mType == (int)DataDef.SmplType.RelStd)
                                         elemRow[elemsRSD] = (double)rptRow[rptsResults];
                                 }
                                 tRpts.Rows.Remove(rptRow);
@@ -418,7 +418,7 @@ namespace LorraRio.Data
             {
                 smd = (SampleData)mAvgRptList[i];
 
-                if (smd.mType == 1)
+                if (smd.mType == (int)DataDef.SmplType.Average)
                 {
                     smplAnalysis = smd.mId;
 
